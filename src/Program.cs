@@ -1,0 +1,12 @@
+using System;
+using System.Windows.Forms;
+
+static class Program {
+    [STAThread]
+    static void Main() {
+        // Both calls must run before the first window is created.
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        Application.Run(new SetupForm());
+    }
+}
