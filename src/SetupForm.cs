@@ -104,7 +104,7 @@ class SetupForm : Form {
             // The status file holds one line, "percent|message". It is split at the first '|'
             // only, so the message may contain '|'. Trim leaves a leading byte-order mark in
             // place, so it is stripped separately.
-            var line=File.ReadAllText(statusPath).Trim().TrimStart('\uFEFF').Split('|',2);
+            var line=File.ReadAllText(statusPath).Trim().TrimStart('\uFEFF').Split(new[]{'|'},2);
             if(line.Length<2)return 0;
             if(int.TryParse(line[0],out int value)) {
                 // A value of 40 moves the bar to 40. A value of 150 is clamped to 100. A negative
