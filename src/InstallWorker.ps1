@@ -35,8 +35,8 @@ try {
     New-Item -ItemType Directory -Force $Diag | Out-Null
     Estado 5 'A verificar o RustDesk instalado...'
     $exe=Join-Path $env:ProgramFiles 'RustDesk\rustdesk.exe'
-    sc.exe query RustDesk | Out-Null; $existe=$LASTEXITCODE -eq 0
-    if(-not ($RepararExistente -or $existe) -and (Test-Path $exe) -and -not $AutorizarReparacaoIncompleta){
+    sc.exe query RustDesk | Out-Null; $existe=$RepararExistente -or $LASTEXITCODE -eq 0
+    if(-not $existe -and (Test-Path $exe) -and -not $AutorizarReparacaoIncompleta){
         Estado -1 'Foi encontrado o RustDesk sem o serviço Windows e a reparação não foi autorizada. Nenhuma alteração efetuada.'; exit 1
     }
     $copia=Join-Path $Diag ('Backups\'+(Get-Date -Format 'yyyyMMdd-HHmmss-fff'))
@@ -44,7 +44,7 @@ try {
     if(Test-Path $Servico){Copy-Item $Servico (Join-Path $copia 'servico') -Recurse}
     if(Test-Path $Pessoal){Copy-Item $Pessoal (Join-Path $copia 'utilizador') -Recurse}
     Estado 15 "Cópia de segurança criada em $copia."
-    if($RepararExistente -or $existe){ Estado 40 'Serviço RustDesk existente. Nada a instalar.' }
+    if($existe){ Estado 40 'Serviço RustDesk existente. Nada a instalar.' }
     else {
         if(Test-Path $exe){ Estado 30 'A reparar a instalação incompleta...'; $p=Start-Process -FilePath $exe -ArgumentList '--install-service' -PassThru }
         else {
