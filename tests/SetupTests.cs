@@ -38,7 +38,8 @@ public class SetupTests {
         Script("worker", $"-StatusFile \"{status}\" {switches}");
         return File.ReadAllText(status).TrimStart('\uFEFF');
     }
-    static int Recover(string result) => Script("recovery", $"-ResultFile \"{result}\" -TargetUser \"{Environment.UserName}\"");
+    static string Result => Path.Combine(Temp, "resultado-recuperacao.txt");
+    static int Recover() => Script("recovery", $"-ResultFile \"{Result}\" -TargetUser \"{Environment.UserName}\"");
     static string Host => Regex.Match(new StreamReader(typeof(SetupForm).Assembly.GetManifestResourceStream("worker")).ReadToEnd(), @"\$Servidor='([^']*)'").Groups[1].Value;
     static SetupForm Shown() {
         SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
@@ -111,8 +112,7 @@ public class SetupTests {
         Fresh(); Directory.CreateDirectory(Personal); var file = Path.Combine(Personal, "RustDesk2.toml");
         File.WriteAllText(file, "rendezvous_server = 'pessoal:21116'\n");
         Assert.StartsWith("100|", Worker("")); Assert.StartsWith("100|", Worker("-RepararExistente"));
-        var result = Path.Combine(Temp, "resultado-recuperacao.txt");
-        Assert.Equal(0, Recover(result));
+        Assert.Equal(0, Recover());
         Assert.Equal("rendezvous_server = 'pessoal:21116'\n", File.ReadAllText(file));
         var newest = Directory.GetDirectories(Backups).OrderBy(d => d).Last();
         Assert.Contains(Host, File.ReadAllText(Path.Combine(newest, "utilizador", "RustDesk2.toml")));
@@ -120,9 +120,9 @@ public class SetupTests {
 
     [Fact]
     public void RecoveryWithoutBackupChangesNothing() {
-        Fresh(); var result = Path.Combine(Temp, "resultado-recuperacao.txt");
-        Assert.Equal(1, Recover(result));
-        Assert.Contains("Nenhuma alteração", File.ReadAllText(result));
+        Fresh();
+        Assert.Equal(1, Recover());
+        Assert.Contains("Nenhuma alteração", File.ReadAllText(Result));
         Assert.False(Directory.Exists(Backups)); Assert.False(Directory.Exists(Personal));
     }
 }
