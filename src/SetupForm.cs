@@ -20,7 +20,8 @@ class SetupForm : Form {
         ClientSize=new Size(720,440); FormBorderStyle=FormBorderStyle.FixedDialog; MaximizeBox=false;
         StartPosition=FormStartPosition.CenterScreen; Font=new Font("Segoe UI",10); BackColor=Color.White;
         var logo=new PictureBox{Location=new Point(36,25),Size=new Size(300,86),SizeMode=PictureBoxSizeMode.Zoom};
-        using(var stream=Assembly.GetExecutingAssembly().GetManifestResourceStream("ipdatalogo")){ if(stream!=null) logo.Image=Image.FromStream(stream); }
+        // The image reads from its stream for as long as it lives, so the stream stays open.
+        var stream=Assembly.GetExecutingAssembly().GetManifestResourceStream("ipdatalogo"); if(stream!=null) logo.Image=Image.FromStream(stream);
         title=new(){Text="Assistência Remota VALTAZA",Font=new Font("Segoe UI Semibold",18),ForeColor=Color.FromArgb(45,45,45),AutoSize=true,Location=new Point(36,118)};
         sub=new(){Text="Instala e configura automaticamente o RustDesk oficial para ligação ao servidor privado VALTAZA.",MaximumSize=new Size(640,0),AutoSize=true,ForeColor=Color.DimGray,Location=new Point(39,160)};
         status=new(){Text="Pronto para instalar.",AutoSize=false,Size=new Size(640,95),Location=new Point(39,218)};
@@ -93,6 +94,7 @@ class SetupForm : Form {
         // is still picked up. If Process.Start returned null, only the 12-minute limit ends the
         // loop.
         while(terminal==0){terminal=UpdateStatus(statusPath);if(terminal==0 && workerProcess!=null && workerProcess.HasExited){status.Text="O processo terminou sem comunicar o resultado. Consulte o diagnóstico em C:\\ProgramData\\VALTAZA\\RustDeskSetup.";terminal=-1;}if(terminal==0 && DateTime.UtcNow-started>TimeSpan.FromMinutes(12)){status.Text="Tempo limite atingido. Consulte o diagnóstico antes de repetir a instalação.";terminal=-1;}if(terminal==0)await Task.Delay(350);}
+        workerProcess?.Dispose();
         // If the final message was empty, a default message is shown instead.
         if(terminal==1){bar.Value=100;status.ForeColor=Color.FromArgb(45,45,45);if(string.IsNullOrWhiteSpace(status.Text))status.Text="Operação terminada. Confirme o estado Pronto no RustDesk.";install.Visible=false;cancel.Text="Fechar";cancel.Enabled=true;}
         else{bar.Value=0;install.Text="Tentar novamente";install.Enabled=true;cancel.Text="Fechar";cancel.Enabled=true;}
