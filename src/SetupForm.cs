@@ -9,9 +9,9 @@ using System.Windows.Forms;
 class SetupForm : Form {
     readonly Color Blue = Color.FromArgb(62,104,140);
     readonly Color Orange = Color.FromArgb(255,122,26);
-    Label title=new(), sub=new(), status=new();
-    ProgressBar bar=new();
-    Button install=new(), cancel=new(), recover=new();
+    Label title, sub, status;
+    ProgressBar bar;
+    Button install, cancel, recover;
     readonly string temp = Path.Combine(Path.GetTempPath(),"VALTAZA","RustDeskSetup","1.3.17");
 
     public SetupForm() {
